@@ -1,0 +1,7 @@
+namespace MelvaRex.Enums;
+
+public enum ConnectionType
+{
+    SCRAM,
+    X509
+}

@@ -1,0 +1,7 @@
+namespace MelvaRex.Models;
+
+public class CountModel
+{
+    public object Id { get; set; }
+    public int Count { get; set; }
+}

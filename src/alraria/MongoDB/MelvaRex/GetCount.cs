@@ -1,0 +1,7 @@
+namespace MelvaRex
+{
+    public class CountResultModel
+    {
+        public int Count { get; set; }
+    }
+}
