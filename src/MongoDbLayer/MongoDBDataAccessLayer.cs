@@ -197,6 +197,19 @@ namespace MelvaRex
 			CurrentDatabase.Set<T>(collectionName).BulkWrite(bulkOps);
 		}
 
+		public TModelId InsertDocument<TModelId>(TModelId document, Expression<Func<TModelId, FilterDefinition<TModelId>>> filter) where TModelId : BaseIdMongoModel, new()
+		{
+			if (document == null)
+				return null;
+
+			var existing = CurrentDatabase.Set<TModelId>().Find(filter.Compile()(document)).FirstOrDefault();
+			if (existing != null)
+				return existing;
+
+			CurrentDatabase.Set<TModelId>().InsertOne(document);
+			return document;
+		}
+
 		#endregion BulkWrite
 
 		#region Delete

@@ -1,5 +1,4 @@
 #nullable enable
-using MelvaRex.Abstracts;
 using MelvaRex.Models;
 using MongoDB.Bson;
 using MongoDB.Driver;

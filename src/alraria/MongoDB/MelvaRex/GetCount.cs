@@ -1,7 +1,0 @@
-namespace MelvaRex
-{
-    public class CountResultModel
-    {
-        public int Count { get; set; }
-    }
-}
