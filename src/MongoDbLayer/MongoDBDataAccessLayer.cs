@@ -293,7 +293,7 @@ namespace MelvaRex
 
 		public List<CountModel> FindDuplicate<T>(Expression<Func<T, object>> compareField) where T : BaseIdMongoModel, new()
 		{
-			var field = ((MemberExpression)((UnaryExpression)compareField.Body).Operand).Member.Name;
+			var field = ((MemberExpression)(compareField.Body is UnaryExpression unary ? unary.Operand : compareField.Body)).Member.Name;
 
 			var pipeline = GetDuplicate(field);
 
