@@ -31,31 +31,18 @@ function collection(db, name)
 const serialize = (doc) => Buffer.from(BSON.serialize(doc, { ignoreUndefined: true }));
 const copy = (doc) => BSON.deserialize(BSON.serialize(doc));
 const matcher = (filter) => new mingo.Query(filter || {});
-const isOperatorUpdate = (u) => Object.keys(u).some((k) => k.startsWith('$'));
+const hasOperators = (u) => Object.keys(u).some((k) => k.startsWith('$'));
 const withIdFirst = (doc) => ({ _id: doc._id, ...doc });
 const cursorReply = (ns, batch) => ({ cursor: { firstBatch: batch, id: Long.fromNumber(0), ns }, ok: 1 });
 
-// The document an upsert inserts when nothing matched: a replacement as given, or the
-// equality fields of the query with the update operators applied, with an _id in either case.
+// The document an upsert inserts when nothing matched: the replacement, or the query's plain
+// fields with the update operators applied; its _id is its own, the query's or a new one.
 function upsertDocument(query, u)
 {
-    let doc;
-    if (isOperatorUpdate(u))
-    {
-        doc = {};
-        for (const [key, value] of Object.entries(query || {}))
-        {
-            const isOperatorValue = value && typeof value === 'object' && Object.keys(value).some((k) => k.startsWith('$'));
-            if (!key.startsWith('$') && !isOperatorValue) doc[key] = value;
-        }
-        applyOperators(doc, u);
-    }
-    else
-    {
-        doc = { ...u };
-        if (doc._id === undefined && query && query._id !== undefined && !isOperatorUpdate(Object(query._id))) doc._id = query._id;
-    }
-    if (doc._id === undefined) doc._id = new ObjectId();
+    const plain = Object.fromEntries(Object.entries(query || {}).filter(([key, value]) => !key.startsWith('$') && !hasOperators(Object(value))));
+    const doc = hasOperators(u) ? plain : { ...u };
+    if (hasOperators(u)) applyOperators(doc, u);
+    if (doc._id === undefined) doc._id = plain._id ?? new ObjectId();
     return withIdFirst(doc);
 }
 
@@ -63,7 +50,7 @@ function upsertDocument(query, u)
 function modify(docs, index, u)
 {
     const before = serialize(docs[index]);
-    if (isOperatorUpdate(u)) applyOperators(docs[index], u);
+    if (hasOperators(u)) applyOperators(docs[index], u);
     else if (u._id !== undefined && !serialize({ id: u._id }).equals(serialize({ id: docs[index]._id })))
         throw Object.assign(new Error("Performing an update on the path '_id' would modify the immutable field '_id'"), { code: 66 });
     else docs[index] = withIdFirst({ ...u, _id: docs[index]._id });

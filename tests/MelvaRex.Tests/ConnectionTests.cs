@@ -22,13 +22,14 @@ public class ConnectionTests
         var singleton = new ServiceCollection().AddMongo(config).BuildServiceProvider();
 
         provider.GetRequiredService<IMongoDBDataAccessLayer>().AddOrReplaceOne(new PersonMongoModel { Name = "Ann" });
-        provider.GetRequiredService<IMongoDBDataAccessLayerV2>().Add(new ProductMongoModel { Name = "Pen" });
+        provider.GetRequiredService<IMongoDBDataAccessLayer>().AddOrReplaceOne(new PersonMongoModel { Name = "Bob" });
+        provider.GetRequiredService<IMongoDBDataAccessLayerV2>().AddMultiple(new[] { new ProductMongoModel { Name = "Pen" }, new ProductMongoModel { Name = "Ink" } });
 
         var v1 = singleton.GetRequiredService<IMongoDBDataAccessLayer>();
         Assert.Same(v1, singleton.GetRequiredService<IMongoDBDataAccessLayer>());
         Assert.Equal(config.DbName, v1.CurrentDatabase.DatabaseNamespace.DatabaseName);
-        Assert.Equal("Ann", v1.Get<PersonMongoModel>().ToList().Single().Name);
-        Assert.Equal("Pen", provider.GetRequiredService<IMongoDBDataAccessLayerV2>().Get<ProductMongoModel>(x => true).Single().Name);
+        Assert.Equal(new[] { "Ann", "Bob" }, v1.Get<PersonMongoModel>().ToList().Select(x => x.Name).OrderBy(x => x));
+        Assert.Equal("Pen", provider.GetRequiredService<IMongoDBDataAccessLayerV2>().Get<ProductMongoModel>(x => x.Name != "Ink").Single().Name);
     }
 
     [Fact]
@@ -81,8 +82,10 @@ public class ConnectionTests
 
             var person = new PersonMongoModel { Name = "Ann" };
             dal.AddOrReplaceOne(person);
+            dal.AddOrReplaceOne(new PersonMongoModel { Name = "Bob" });
 
             Assert.Equal("Ann", dal.GetOne<PersonMongoModel>(person.Id).Name);
+            Assert.Equal(2, dal.Get<PersonMongoModel>().ToList().Count);
         }
         finally
         {
