@@ -57,11 +57,10 @@ function modify(docs, index, u)
     return !before.equals(serialize(docs[index]));
 }
 
-function sortedMatches(docs, filter, sort)
+function matches(docs, filter, sort, projection)
 {
-    let found = matcher(filter).find(docs);
-    if (sort && Object.keys(sort).length) found = found.sort(sort);
-    return found.all();
+    const found = matcher(filter).find(docs, projection);
+    return sort && Object.keys(sort).length ? found.sort(sort) : found;
 }
 
 const commands = {
@@ -155,7 +154,7 @@ const commands = {
     findAndModify: (cmd, db) =>
     {
         const docs = collection(db, cmd.findAndModify);
-        const found = sortedMatches(docs, cmd.query, cmd.sort)[0];
+        const found = matches(docs, cmd.query, cmd.sort).all()[0];
         const index = docs.indexOf(found);
         if (found === undefined)
         {
@@ -176,8 +175,7 @@ const commands = {
 
     find: (cmd, db) =>
     {
-        let found = mingo.find(collection(db, cmd.find), cmd.filter || {}, cmd.projection);
-        if (cmd.sort && Object.keys(cmd.sort).length) found = found.sort(cmd.sort);
+        let found = matches(collection(db, cmd.find), cmd.filter, cmd.sort, cmd.projection);
         if (cmd.skip) found = found.skip(cmd.skip);
         if (cmd.limit) found = found.limit(Math.abs(cmd.limit));
         return cursorReply(`${db}.${cmd.find}`, found.all());
