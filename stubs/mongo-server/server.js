@@ -29,8 +29,9 @@ function collection(db, name)
 }
 
 const serialize = (doc) => Buffer.from(BSON.serialize(doc, { ignoreUndefined: true }));
-const copy = (doc) => BSON.deserialize(BSON.serialize(doc));
+const copy = (doc) => BSON.deserialize(serialize(doc));
 const matcher = (filter) => new mingo.Query(filter || {});
+const hasId = (doc, id) => matcher({ _id: { $eq: id } }).test(doc);
 const hasOperators = (u) => Object.keys(u).some((k) => k.startsWith('$'));
 const withIdFirst = (doc) => ({ _id: doc._id, ...doc });
 const cursorReply = (ns, batch) => ({ cursor: { firstBatch: batch, id: Long.fromNumber(0), ns }, ok: 1 });
@@ -51,7 +52,7 @@ function modify(docs, index, u)
 {
     const before = serialize(docs[index]);
     if (hasOperators(u)) applyOperators(docs[index], u);
-    else if (u._id !== undefined && !serialize({ id: u._id }).equals(serialize({ id: docs[index]._id })))
+    else if (u._id !== undefined && !hasId(docs[index], u._id))
         throw Object.assign(new Error("Performing an update on the path '_id' would modify the immutable field '_id'"), { code: 66 });
     else docs[index] = withIdFirst({ ...u, _id: docs[index]._id });
     return !before.equals(serialize(docs[index]));
@@ -88,7 +89,7 @@ const commands = {
         for (const [index, doc] of (cmd.documents || []).entries())
         {
             if (doc._id === undefined) doc._id = new ObjectId();
-            if (matcher({ _id: { $eq: doc._id } }).find(docs).all().length)
+            if (docs.some((stored) => hasId(stored, doc._id)))
             {
                 writeErrors.push({ index, code: 11000, errmsg: `E11000 duplicate key error collection: ${db}.${cmd.insert} index: _id_` });
                 if (cmd.ordered !== false) break;
