@@ -174,6 +174,7 @@ namespace MelvaRex
 		{
 			if (documents == null)
 				return;
+			filters ??= x => new BsonDocument("_id", new BsonDocumentWrapper(x)["_id"]);
 
 			var bulkOps = new List<WriteModel<T>>();
 
@@ -181,7 +182,7 @@ namespace MelvaRex
 			
 			foreach (var document in documents)
 			{
-				if (type.BaseType == typeof(BaseIdMongoModel))
+				if (type.IsSubclassOf(typeof(BaseIdMongoModel)))
 				{
 					var receivedDoc = CurrentDatabase.Set<T>(collectionName).Find(filters.Compile()(document!)).FirstOrDefault() as BaseIdMongoModel;
 					if (receivedDoc != null && document != null)
@@ -277,10 +278,10 @@ namespace MelvaRex
 
 				var filter = new BsonDocument { { "_id", key.Value } };
 
-				await CurrentDatabase.Set<T>().FindOneAndDeleteAsync(filter).ConfigureAwait(false);
+				var tempResult = await CurrentDatabase.Set<T>().FindOneAndDeleteAsync(filter).ConfigureAwait(false);
 
 
-				return true;
+				return tempResult != null;
 			}
 			catch (Exception ex)
 			{

@@ -54,6 +54,7 @@ public class DataAccessLayerTests
         Assert.Equal(new[] { "Ann", "Ann", "Bob" }, names.Select(x => x.Name).OrderBy(x => x));
         Assert.Equal("Bob", bob.Name);
         Assert.Null(_dal.Get<PersonMongoModel>(x => x.Age > 99).FirstOrDefault(new PersonDto()));
+        Assert.Equal(3, _dal.Get<PersonMongoModel>().ToList(new PersonMongoModel()).Count);
     }
 
     [Fact]
@@ -106,6 +107,13 @@ public class DataAccessLayerTests
         var stored = _dal.Get<CityMongoModel>().ToList();
         Assert.Equal(new[] { "Oslo", "Rome" }, stored.Select(x => x.Name).OrderBy(x => x));
         Assert.Equal(rome.Id, stored.Single(x => x.Name == "Rome").Id);
+
+        _dal.UpsertDocuments(new[] { new CityMongoModel { Id = rome.Id, Name = "Roma" } });
+        Assert.Equal(new[] { "Oslo", "Roma" }, _dal.Get<CityMongoModel>().ToList().Select(x => x.Name).OrderBy(x => x));
+
+        _dal.AddOrReplaceOne(new PersonMongoModel { Name = "Ann", Age = 31 });
+        _dal.UpsertDocuments(new[] { new PersonMongoModel { Name = "Ann", Age = 32 } }, x => Builders<PersonMongoModel>.Filter.Eq(p => p.Name, x.Name));
+        Assert.Equal(32, _dal.Get<PersonMongoModel>().ToList().Single().Age);
     }
 
     [Fact]
@@ -135,6 +143,7 @@ public class DataAccessLayerTests
         Assert.False(await _dal.SoftDeleteAsync<PersonMongoModel>(ObjectId.GenerateNewId()));
         Assert.False(await _dal.DeleteAsync<PersonMongoModel>("not an id"));
         Assert.False(await _dal.DeleteAsync<PersonMongoModel>((ObjectId?)null));
+        Assert.False(await _dal.DeleteAsync<PersonMongoModel>(ObjectId.GenerateNewId()));
         Assert.Equal(3, _dal.Get<PersonMongoModel>().ToList().Count);
     }
 

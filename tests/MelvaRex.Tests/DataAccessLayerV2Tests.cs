@@ -91,9 +91,15 @@ public class DataAccessLayerV2Tests
 
         _dal.UpsertDocuments(new[] { new ProductMongoModel { Id = products[0].Id, Name = "Pen", Stock = 9 }, new ProductMongoModel { Name = "Cap", Stock = 3 } },
             x => Builders<ProductMongoModel>.Filter.Eq(p => p.Id, x.Id));
+        _dal.UpsertDocuments(new[] { new ProductMongoModel { Id = products[1].Id, Name = "Ink", Stock = 5 } });
 
         var stored = _dal.Get<ProductMongoModel>(x => true).ToList().OrderBy(x => x.Name).ToList();
         Assert.Equal(new[] { "Cap", "Ink", "Pen" }, stored.Select(x => x.Name));
-        Assert.Equal(new[] { 3, 2, 9 }, stored.Select(x => x.Stock));
+        Assert.Equal(new[] { 3, 5, 9 }, stored.Select(x => x.Stock));
+
+        var ann = new PersonMongoModel { Name = "Ann", Age = 31 };
+        _dal.UpsertDocuments(new[] { ann });
+        _dal.UpsertDocuments(new[] { new PersonMongoModel { Name = "Ann", Age = 32 } }, x => Builders<PersonMongoModel>.Filter.Eq(p => p.Name, x.Name));
+        Assert.Equal((ann.Id, 32), _dal.Set<PersonMongoModel>().Find(x => true).ToList().Select(x => (x.Id, x.Age)).Single());
     }
 }

@@ -39,13 +39,15 @@ public class TableTests
 
         var page = await _dal.ExecutePipeline<ProductMongoModel, ProductRow>(sort,
             new BsonDocument("$match", new BsonDocument("IsValid", true)), "ColumnAttribute", new ProductSearch { Page = 1, PageSize = 2 }, lookup);
-        var all = await _dal.ExecutePipeline<ProductMongoModel, ProductRow>(sort,
-            new List<BsonDocument> { new BsonDocument("$match", new BsonDocument("Stock", new BsonDocument("$gt", 2))) }, "ColumnAttribute", new ProductSearch { PageSize = 10 });
+        var stockOver2 = new List<BsonDocument> { new BsonDocument("$match", new BsonDocument("Stock", new BsonDocument("$gt", 2))) };
+        var all = await _dal.ExecutePipeline<ProductMongoModel, ProductRow>(sort, stockOver2, "ColumnAttribute", new ProductSearch { PageSize = 10 });
+        var again = await _dal.ExecutePipeline<ProductMongoModel, ProductRow>(sort, stockOver2, "ColumnAttribute", new ProductSearch { PageSize = 10 });
 
         Assert.Equal(4, page.TotalItems);
         Assert.Equal(new[] { ("Ink", "Inks", 0), ("Cap", null, 0) }, page.Items.Select(x => (x.Name, x.Category, x.Stock)));
         Assert.Equal(3, all.TotalItems);
         Assert.Equal(new[] { "Ink", "Cap", "INK" }, all.Items.Select(x => x.Name));
+        Assert.Equal(3, again.TotalItems);
     }
 
     [Fact]

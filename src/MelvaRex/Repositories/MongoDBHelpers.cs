@@ -140,7 +140,7 @@ public static class MongoDbHelper
     {
         var projection = ComposeProjectionFromModel<T, TDto>(model);
         return projection == null
-            ? null
+            ? query.As<BsonDocument>()
             : query.Project(projection);
     }
 
@@ -223,7 +223,7 @@ public static class MongoDbHelper
     
     public static async Task<TableResponseModel<TOut>> ExecutePipeline<T, TOut>(this IMongoDBDataAccessLayerV2 mongoContext, BsonDocument sortStage, List<BsonDocument> match, BsonDocument projection, TableSearchModel model, List<BsonDocument> lookup = null)
     {
-        var fullMatch = match;
+        var fullMatch = new List<BsonDocument>(match);
         if (lookup != null)
         {
             fullMatch.AddRange(lookup);

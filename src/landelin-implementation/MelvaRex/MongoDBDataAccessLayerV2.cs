@@ -303,13 +303,14 @@ namespace MelvaRex
         {
             if (documents == null)
                 return;
+            filters ??= x => new BsonDocument("_id", new BsonDocumentWrapper(x)["_id"]);
 
             List<WriteModel<T>> models = new();
             Type objType = new T().GetType();
 
             foreach (T item in documents)
             {
-                if (objType.BaseType == typeof(BaseIdMongoModel))
+                if (objType.IsSubclassOf(typeof(BaseIdMongoModel)))
                 {
 
                     if (CurrentDatabase.Set<T>(collectionName).Find(filters.Compile()(item)).FirstOrDefault() is BaseIdMongoModel exist)
