@@ -19,7 +19,7 @@ namespace MelvaRex
 
             return db.GetCollection<T>(
                 collectionName ?? typeof(T).Name
-                    .Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase)
+                    .Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase)
                     .ToLowerInvariant());
         }
 
@@ -62,10 +62,10 @@ namespace MelvaRex
             }
 
             var collectionName = new TEntity().GetType().Name
-                    .Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase)
+                    .Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase)
                     .ToLowerInvariant();
             var collection = database.GetCollection<TEntity>(collectionName);
-            var filter = Builders<TEntity>.Filter.Eq("_id", dbRef);
+            var filter = Builders<TEntity>.Filter.Eq(Constants.MongoDefaultId, dbRef);
             return collection.Find(filter).FirstOrDefault();
         }
 
@@ -82,7 +82,7 @@ namespace MelvaRex
                 return;
             }
             var collectionName = new TEntity().GetType().Name
-                .Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase)
                 .ToLowerInvariant();
             var dbRef = new MongoDBRef(collectionName, referenceId);
             dbRefs.Add(dbRef);
@@ -92,7 +92,7 @@ namespace MelvaRex
               where TEntity : BaseIdMongoModel, new()
         {
             var collectionName = new TEntity().GetType().Name
-                .Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase)
+                .Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase)
                 .ToLowerInvariant();
             var dbRef = new MongoDBRef(collectionName, referenceId);
             return dbRef;
@@ -123,7 +123,7 @@ namespace MelvaRex
             }
 
             var collection = database.GetCollection<TDocument>(dbRef.CollectionName);
-            var filter = Builders<TDocument>.Filter.Eq("_id", dbRef.Id);
+            var filter = Builders<TDocument>.Filter.Eq(Constants.MongoDefaultId, dbRef.Id);
             var result = collection.Find(filter).ToList();
             return result;
         }
@@ -140,7 +140,7 @@ namespace MelvaRex
             }
 
             collectionName ??= dbRef.GetType().GetAttributeValue((CollectionRelatedAttribute x) => x.CollectionName)
-                ?? new TDocument().GetType().Name.Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+                ?? new TDocument().GetType().Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
 
             if (collectionName is null)
             {
@@ -148,7 +148,7 @@ namespace MelvaRex
             }
 
             var collection = database.GetCollection<TDocument>(collectionName);
-            var filter = Builders<TDocument>.Filter.Eq("_id", dbRef);
+            var filter = Builders<TDocument>.Filter.Eq(Constants.MongoDefaultId, dbRef);
             return collection.Find(filter).FirstOrDefault();
         }
 
@@ -171,7 +171,7 @@ namespace MelvaRex
 
             var collectionName = collectionNames.First();
             var collection = database.GetCollection<TDocument>(collectionName);
-            var filter = Builders<TDocument>.Filter.In("_id", dbRefs.Select(x => x.Id));
+            var filter = Builders<TDocument>.Filter.In(Constants.MongoDefaultId, dbRefs.Select(x => x.Id));
             var result = collection.Find(filter).ToList();
             return result;
         }
@@ -193,7 +193,7 @@ namespace MelvaRex
             }
 
             collectionName ??= dbRefs.GetType().GetAttributeValue((CollectionRelatedAttribute x) => x.CollectionName)
-                ?? new TDocument().GetType().Name.Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+                ?? new TDocument().GetType().Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
 
             if (collectionName is null)
             {
@@ -201,7 +201,7 @@ namespace MelvaRex
             }
 
             var collection = database.GetCollection<TDocument>(collectionName);
-            var filter = Builders<TDocument>.Filter.In("_id", dbRefs);
+            var filter = Builders<TDocument>.Filter.In(Constants.MongoDefaultId, dbRefs);
             var result = collection.Find(filter).ToList();
             return result;
         }

@@ -110,7 +110,7 @@ namespace MelvaRex
 			if (key == null || key == ObjectId.Empty)
 				key = document.Id;
 
-			var filter = new BsonDocument { { "_id", key.Value } };
+			var filter = new BsonDocument { { Constants.MongoDefaultId, key.Value } };
 
 			var tempResult = CurrentDatabase.Set<TModel>(collectionName).Find(filter).FirstOrDefault();
 			if (tempResult != null)
@@ -174,7 +174,7 @@ namespace MelvaRex
 		{
 			if (documents == null)
 				return;
-			filters ??= x => new BsonDocument("_id", new BsonDocumentWrapper(x)["_id"]);
+			filters ??= x => new BsonDocument(Constants.MongoDefaultId, new BsonDocumentWrapper(x)[Constants.MongoDefaultId]);
 
 			var bulkOps = new List<WriteModel<T>>();
 
@@ -240,7 +240,7 @@ namespace MelvaRex
 			if (!key.HasValue || key.Value == ObjectId.Empty)
 				return false;
 
-			var filter = new BsonDocument { { "_id", key.Value } };
+			var filter = new BsonDocument { { Constants.MongoDefaultId, key.Value } };
 
 			var update = Builders<T>.Update.Set("IsValid", false);
 
@@ -276,7 +276,7 @@ namespace MelvaRex
 				if (!key.HasValue || key.Value == ObjectId.Empty)
 					return false;
 
-				var filter = new BsonDocument { { "_id", key.Value } };
+				var filter = new BsonDocument { { Constants.MongoDefaultId, key.Value } };
 
 				var tempResult = await CurrentDatabase.Set<T>().FindOneAndDeleteAsync(filter).ConfigureAwait(false);
 

@@ -79,7 +79,7 @@ namespace MelvaRex
 
             BsonDocument filter = new(new Dictionary<string, string>
             {
-                { "_id", key }, // add your search parameters to filter box here.
+                { Constants.MongoDefaultId, key }, // add your search parameters to filter box here.
             });
             bool exist = CurrentDatabase.Set<TModel>(collectionName).Find(filter).FirstOrDefault() != null;
             if (exist)
@@ -111,7 +111,7 @@ namespace MelvaRex
 
             BsonDocument filter = new(new Dictionary<string, string>
             {
-                { "_id", key }, // add your search parameters to filter box here.
+                { Constants.MongoDefaultId, key }, // add your search parameters to filter box here.
             });
             bool exist = CurrentDatabase.Set<TModel>(collectionName).Find(filter).FirstOrDefault() != null;
             if (exist)
@@ -277,7 +277,7 @@ namespace MelvaRex
                 {
                     BsonDocument filter = new(new Dictionary<string, string>
                     {
-                        { "_id", item.Id }, // add your search parameters to filter box here.
+                        { Constants.MongoDefaultId, item.Id }, // add your search parameters to filter box here.
                     });
                     T exist = CurrentDatabase.Set<T>(collectionName).Find(filter).FirstOrDefault();
                     if (exist != null)
@@ -303,7 +303,7 @@ namespace MelvaRex
         {
             if (documents == null)
                 return;
-            filters ??= x => new BsonDocument("_id", new BsonDocumentWrapper(x)["_id"]);
+            filters ??= x => new BsonDocument(Constants.MongoDefaultId, new BsonDocumentWrapper(x)[Constants.MongoDefaultId]);
 
             List<WriteModel<T>> models = new();
             Type objType = new T().GetType();

@@ -152,7 +152,7 @@ public static class MongoDbHelper
         if (typeof(T) == typeof(TDto))
             return null;
 
-        var projection = Builders<T>.Projection.Include("_id");
+        var projection = Builders<T>.Projection.Include(Constants.MongoDefaultId);
 
         if (model == null)
         {
@@ -185,7 +185,7 @@ public static class MongoDbHelper
 
     public static string GetCollectionName(this Type collectionType)
     {
-        return collectionType.Name.Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+        return collectionType.Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
     }
 
     #region MADT
@@ -203,7 +203,7 @@ public static class MongoDbHelper
         return await ExecutePipeline<T, TOut>(mongoContext, sortStage,match, projection, model, lookup);
     }
 
-    public static List<BsonDocument> GetLookupForLeftJoin<TQuery, TtoJoin>(this string nameNewField, string localKey, string propToTake, string foreinKey = "_id") where TQuery : SimpleBaseIdMongoModel<TQuery>, new() where TtoJoin: SimpleBaseIdMongoModel<TtoJoin>, new()
+    public static List<BsonDocument> GetLookupForLeftJoin<TQuery, TtoJoin>(this string nameNewField, string localKey, string propToTake, string foreinKey = Constants.MongoDefaultId) where TQuery : SimpleBaseIdMongoModel<TQuery>, new() where TtoJoin: SimpleBaseIdMongoModel<TtoJoin>, new()
     {
         string collectionToJoin = new TtoJoin().GetCollectionName();
         

@@ -38,7 +38,7 @@ namespace MelvaRex.Models
         /// </summary>
         public string GetCollectionName()
         {
-            return GetType().Name.Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+            return GetType().Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
         }
     }
 }

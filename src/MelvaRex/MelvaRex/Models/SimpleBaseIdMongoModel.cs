@@ -52,7 +52,7 @@ public abstract class SimpleBaseIdMongoModel<TModel> where TModel : SimpleBaseId
 
     public string GetCollectionName()
     {
-        return GetType().Name.Replace("MongoModel", string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+        return GetType().Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
     }
     public void Set<T>(ref T field, T value, [CallerMemberName] string expName = null)
     {
