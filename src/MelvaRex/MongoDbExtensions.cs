@@ -94,20 +94,17 @@ namespace MelvaRex
             var collectionName = new TEntity().GetType().Name
                 .Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase)
                 .ToLowerInvariant();
-            var dbRef = new MongoDBRef(collectionName, referenceId);
-            return dbRef;
+            return new MongoDBRef(collectionName, referenceId);
         }
 
         public static T FirstOrDefault<T>(this IFindFluent<T, T> query) where T : BaseIdMongoModel, new()
         {
-            var result = IAsyncCursorSourceExtensions.FirstOrDefault(query);
-            return result;
+            return IAsyncCursorSourceExtensions.FirstOrDefault(query);
         }
 
         public static List<T> ToList<T>(this IFindFluent<T, T> query) where T : BaseIdMongoModel, new()
         {
-            var result = IAsyncCursorSourceExtensions.ToList(query);
-            return result;
+            return IAsyncCursorSourceExtensions.ToList(query);
         }
 
         public static IList<TDocument> FetchDBRefAs<TDocument>(this MongoDBRef dbRef, IMongoDatabase database)
@@ -124,8 +121,7 @@ namespace MelvaRex
 
             var collection = database.GetCollection<TDocument>(dbRef.CollectionName);
             var filter = Builders<TDocument>.Filter.Eq(Constants.MongoDefaultId, dbRef.Id);
-            var result = collection.Find(filter).ToList();
-            return result;
+            return collection.Find(filter).ToList();
         }
 
         public static TDocument? FetchDBRefAs<TDocument>(
@@ -172,8 +168,7 @@ namespace MelvaRex
             var collectionName = collectionNames.First();
             var collection = database.GetCollection<TDocument>(collectionName);
             var filter = Builders<TDocument>.Filter.In(Constants.MongoDefaultId, dbRefs.Select(x => x.Id));
-            var result = collection.Find(filter).ToList();
-            return result;
+            return collection.Find(filter).ToList();
         }
 
         public static IEnumerable<TDocument>? FetchDBRefAs<TDocument>(
@@ -202,8 +197,7 @@ namespace MelvaRex
 
             var collection = database.GetCollection<TDocument>(collectionName);
             var filter = Builders<TDocument>.Filter.In(Constants.MongoDefaultId, dbRefs);
-            var result = collection.Find(filter).ToList();
-            return result;
+            return collection.Find(filter).ToList();
         }
     }
 }

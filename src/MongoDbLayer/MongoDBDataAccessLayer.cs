@@ -65,9 +65,7 @@ namespace MelvaRex
 		{
 			var filter = MongoDbHelper.GenerateFilter(expression, onlyValid);
 
-			var dbe = CurrentDatabase.Set<T>(collectionName);
-
-			return dbe.Find(filter);
+			return CurrentDatabase.Set<T>(collectionName).Find(filter);
 		}
 
 		public T GetOne<T>(object id, bool onlyValid = true, string collectionName = null) where T : BaseIdMongoModel
@@ -97,9 +95,7 @@ namespace MelvaRex
 		{
 			var filter = MongoDbHelper.GenerateFilter(expression, onlyValid);
 
-			var dbe = CurrentDatabase.Set<T>();
-
-			return dbe.FindAsync(filter).ConfigureAwait(false);
+			return CurrentDatabase.Set<T>().FindAsync(filter).ConfigureAwait(false);
 		}
 
 		public void AddOrReplaceOne<TModel>(TModel document, ObjectId? key = null, string collectionName = null) where TModel : BaseMongoModel
@@ -117,7 +113,7 @@ namespace MelvaRex
 			{
 				document.UpdatedAt = DateTime.UtcNow;
 
-				var result = CurrentDatabase.Set<TModel>(collectionName).ReplaceOne(filter, document);
+				CurrentDatabase.Set<TModel>(collectionName).ReplaceOne(filter, document);
 			}
 			else
 			{
@@ -130,8 +126,7 @@ namespace MelvaRex
 			if (document == null)
 				return;
 
-			var parsed = ObjectId.TryParse(key, out var temp_id);
-			if (parsed)
+			if (ObjectId.TryParse(key, out var temp_id))
 			{
 				AddOrReplaceOne(document, temp_id, collectionName);
 			}
@@ -155,7 +150,7 @@ namespace MelvaRex
 				{
 					document.UpdatedAt = DateTime.UtcNow;
 
-					var result = CurrentDatabase.Set<T>(collectionName).ReplaceOne(filter, document);
+					CurrentDatabase.Set<T>(collectionName).ReplaceOne(filter, document);
 				}
 				else
 				{
@@ -228,8 +223,7 @@ namespace MelvaRex
 			if (key == null)
 				return false;
 
-			var parsed = ObjectId.TryParse(key, out var temp_id);
-			if (parsed)
+			if (ObjectId.TryParse(key, out var temp_id))
 				return await SoftDeleteAsync<T>(temp_id);
 
 			return false;
@@ -262,8 +256,7 @@ namespace MelvaRex
 			if (key == null)
 				return false;
 
-			var parsed = ObjectId.TryParse(key, out var temp_id);
-			if (parsed)
+			if (ObjectId.TryParse(key, out var temp_id))
 				return await DeleteAsync<T>(temp_id);
 
 			return false;
@@ -300,39 +293,31 @@ namespace MelvaRex
 
 			var results = CurrentDatabase.Set<T>().Aggregate<BsonDocument>(pipeline).ToList();
 
-			var returnValues = results.Select(x => BsonSerializer.Deserialize<CountModel>(x)).ToList();
-
-			return returnValues;
+			return results.Select(x => BsonSerializer.Deserialize<CountModel>(x)).ToList();
 		}
 
 		#region Aggregation
 
 		public List<BsonDocument> Aggregate<T>(BsonDocument[] pipeline) where T : BaseIdMongoModel, new()
 		{
-			var results = CurrentDatabase.Set<T>().Aggregate<BsonDocument>(pipeline).ToList();
-
-			return results;
+			return CurrentDatabase.Set<T>().Aggregate<BsonDocument>(pipeline).ToList();
 		}
 
 		public List<TDto> Aggregate<T, TDto>(BsonDocument[] pipeline) where T : BaseIdMongoModel, new()
 		{
 			var results = CurrentDatabase.Set<T>().Aggregate<BsonDocument>(pipeline).ToList();
 
-			var returnValues = results.Select(x => BsonSerializer.Deserialize<TDto>(x)).ToList();
-
-			return returnValues;
+			return results.Select(x => BsonSerializer.Deserialize<TDto>(x)).ToList();
 		}
 
 		public BsonDocument[] GetDuplicate(string field)
 		{
-			var duplicate = new BsonDocument[]
+			return new BsonDocument[]
 			{
 				new BsonDocument("$project", new BsonDocument { { "_id", 0 }, { field, 1 } } ),
 				new BsonDocument("$group", new BsonDocument { { "_id", $"${field}" }, { "Count", new BsonDocument("$sum", 1) } }),
 				new BsonDocument("$match", new BsonDocument("Count", new BsonDocument("$gte", 2)))
 			};
-
-			return duplicate;
 		}
 
 		#endregion Aggregation

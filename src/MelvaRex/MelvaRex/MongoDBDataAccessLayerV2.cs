@@ -56,8 +56,7 @@ namespace MelvaRex
         /// <returns>IQuerable object</returns>
         public IQueryable<T> Get<T>(Expression<Func<T, bool>> expression, string? collectionName = null)
         {
-            IQueryable<T> db = CurrentDatabase.Set<T>(collectionName).AsQueryable();
-            return db.Where(expression);
+            return CurrentDatabase.Set<T>(collectionName).AsQueryable().Where(expression);
         }
 
         /// <summary>
@@ -117,7 +116,7 @@ namespace MelvaRex
             if (exist)
             {
                 document.UpdatedAt = DateTime.UtcNow;
-                var updateResult = CurrentDatabase.Set<TModel>(collectionName).ReplaceOne(filter, document);
+                CurrentDatabase.Set<TModel>(collectionName).ReplaceOne(filter, document);
                 return true;
             }
             return false;
@@ -140,14 +139,12 @@ namespace MelvaRex
             updateDefinition = updateDefinition.Set(x => x.UpdatedAt, DateTime.UtcNow);
 
 
-            UpdateResult result = CurrentDatabase.Set<TModel>(collectionName).UpdateOne(Builders<TModel>.Filter.Where(x => x.Id == document.Id), updateDefinition
+            return CurrentDatabase.Set<TModel>(collectionName).UpdateOne(Builders<TModel>.Filter.Where(x => x.Id == document.Id), updateDefinition
                 , new UpdateOptions()
                 {
                     IsUpsert = false,
                 }
                 );
-
-            return result;
         }
 
         /// <summary>
@@ -166,14 +163,12 @@ namespace MelvaRex
             updateDefinition = updateDefinition.Set(x => x.UpdatedAt, DateTime.UtcNow);
 
 
-            UpdateResult result = CurrentDatabase.Set<TModel>(collectionName).UpdateOne(Builders<TModel>.Filter.Where(x => x.Id == id), updateDefinition
+            return CurrentDatabase.Set<TModel>(collectionName).UpdateOne(Builders<TModel>.Filter.Where(x => x.Id == id), updateDefinition
                 , new UpdateOptions()
                 {
                     IsUpsert = false,
                 }
                 );
-
-            return result;
         }
 
         /// <summary>
@@ -285,8 +280,7 @@ namespace MelvaRex
                         continue;
                     }
                 }
-                InsertOneModel<T> iom = new(item);
-                models.Add(iom);
+                models.Add(new InsertOneModel<T>(item));
             }
             CurrentDatabase.Set<T>(collectionName).BulkWrite(models);
         }

@@ -23,9 +23,8 @@ public static class MongoDbHelper
         where T : BaseIdMongoModel, new()
         where TDto : BaseIdMongoModel, new()
     {
-        var result = query.CustomProject(model).ToList().Select(x => BsonSerializer.Deserialize<TDto>(x))
+        return query.CustomProject(model).ToList().Select(x => BsonSerializer.Deserialize<TDto>(x))
             .ToList();
-        return result;
     }
     
     public static TDto FirstOrDefault<T, TDto>(this IFindFluent<T, T> query, TDto model)
@@ -39,25 +38,22 @@ public static class MongoDbHelper
     public static async Task<List<T>> ToListAsync<T>(this ConfiguredTaskAwaitable<IAsyncCursor<T>> cursor) where T : BaseIdMongoModel
     {
         var cursorAwaited = await cursor;
-        var result = await cursorAwaited.ToListAsync().ConfigureAwait(false);
-        return result;
+        return await cursorAwaited.ToListAsync().ConfigureAwait(false);
     }
     
     public static async Task<T> FirstOrDefaultAsync<T>(this ConfiguredTaskAwaitable<IAsyncCursor<T>> cursor) where T : BaseIdMongoModel
     {
         var cursorAwaited = await cursor;
-        var result = await cursorAwaited.FirstOrDefaultAsync().ConfigureAwait(false);
-        return result;
+        return await cursorAwaited.FirstOrDefaultAsync().ConfigureAwait(false);
     }
 
     public static IFindFluent<T, T> SkipAndTake<T>(this IFindFluent<T, T> query, Expression<Func<T, object>> sortBy,
         int skip, int take) where T : BaseIdMongoModel, new()
     {
-        var result = query
+        return query
             .SortBy(sortBy)
             .Skip(skip)
             .Limit(take);
-        return result;
     }
 
     public static List<T> IncludeRef<T, TRef>(this List<T> list, Func<T, ObjectDbRef<TRef>> reference,
@@ -270,8 +266,7 @@ public static class MongoDbHelper
 
     public static BsonDocument GenerateProjectionFromModel<T>(this string attribute)
     {
-        var item = typeof(T);
-        var properties = item.GetProperties();
+        var properties = typeof(T).GetProperties();
         var projectionId = new BsonDocument();
         properties
             .Where(x => x.CustomAttributes.Any(a => a.AttributeType.Name == attribute))
@@ -279,8 +274,7 @@ public static class MongoDbHelper
             {
                 projectionId.Add(item.Name, 1);
             });
-        var result = new BsonDocument("$project", new BsonDocument(projectionId));
-        return result;
+        return new BsonDocument("$project", new BsonDocument(projectionId));
     }
 
     #endregion
