@@ -184,7 +184,7 @@ public static class MongoDbHelper
         return collectionType.Name.Replace(Constants.MongoModelSuffix, string.Empty, StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
     }
 
-    #region MADT
+    #region Table
 
     public static async Task<TableResponseModel<TOut>> ExecutePipeline<T, TOut>(this IMongoDBDataAccessLayerV2 mongoContext, BsonDocument sortStage, BsonDocument match,
         string projectionAttribute, TableSearchModel model, List<BsonDocument> lookup = null)
@@ -267,14 +267,14 @@ public static class MongoDbHelper
     public static BsonDocument GenerateProjectionFromModel<T>(this string attribute)
     {
         var properties = typeof(T).GetProperties();
-        var projectionId = new BsonDocument();
+        var projectionFields = new BsonDocument();
         properties
             .Where(x => x.CustomAttributes.Any(a => a.AttributeType.Name == attribute))
             .ToList().ForEach(item =>
             {
-                projectionId.Add(item.Name, 1);
+                projectionFields.Add(item.Name, 1);
             });
-        return new BsonDocument("$project", new BsonDocument(projectionId));
+        return new BsonDocument("$project", new BsonDocument(projectionFields));
     }
 
     #endregion
